@@ -9,6 +9,7 @@ namespace Celeste.Mod.Selmelix.Nightmare {
         }
 
         public override void Load() {
+            TVGlobalNoise.Load();
         }
 
         /// <summary>
@@ -23,6 +24,7 @@ namespace Celeste.Mod.Selmelix.Nightmare {
 
         public override void Unload() {
             TeleportTV.Unload();
+            TVGlobalNoise.Unload();
         }
     }
 }
