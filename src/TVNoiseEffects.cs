@@ -64,7 +64,9 @@ namespace Celeste.Mod.Selmelix.Nightmare {
             var level = SceneAs<Level>();
             if (Visible && Color.A > 0)
             {
-                GameplayRenderer.Begin();
+                // Wraps a window past the texture's edge, which the gameplay batch would clamp.
+                Draw.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointWrap,
+                    DepthStencilState.None, RasterizerState.CullNone, null, level.Camera.Matrix);
                 // Samples a 320/Scale by 180/Scale window stretched over the camera. Scale 2
                 // samples 160x90, giving coarser grain.
                 Draw.SpriteBatch.Draw(TeleportTV.NoiseTexture, new Rectangle((int)level.Camera.Left, (int)level.Camera.Top,

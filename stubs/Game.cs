@@ -5,7 +5,6 @@ using Monocle;
 
 namespace Celeste;
 
-// Making it sets up the graphics device, settings and the engine's drawing.
 public class Celeste {
     public static Celeste Instance;
     public readonly GraphicsDevice GraphicsDevice = new();

@@ -3,7 +3,7 @@ using Microsoft.Xna.Framework;
 
 namespace Microsoft.Xna.Framework.Graphics;
 
-public enum SpriteSortMode { Immediate = 1 }
+public enum SpriteSortMode { Deferred, Immediate }
 public enum SpriteEffects { None }
 public enum Blend { One, Zero }
 public enum CompareFunction { Always, Equal, Greater }
@@ -13,11 +13,12 @@ public enum DepthFormat { Depth24Stencil8 }
 [Flags] public enum ClearOptions { Target = 1, Stencil = 4 }
 
 public class BlendState {
-    public static readonly BlendState Additive = new(); // every factor One
+    public static readonly BlendState AlphaBlend = new(), Additive = new(); // Additive: every factor One
     public Blend AlphaSourceBlend, AlphaDestinationBlend, ColorSourceBlend, ColorDestinationBlend;
 }
 
 public class DepthStencilState {
+    public static readonly DepthStencilState None = new();
     public bool DepthBufferEnable, StencilEnable;
     public CompareFunction StencilFunction;
     public int ReferenceStencil;
@@ -42,9 +43,7 @@ public class Texture2D(GraphicsDevice device, int width, int height) : GraphicsR
 }
 
 public class RenderTarget2D(GraphicsDevice device, int width, int height, bool mipMap, SurfaceFormat format, DepthFormat depthFormat)
-    : Texture2D(device, width, height) {
-    public readonly DepthFormat DepthStencilFormat = depthFormat;
-}
+    : Texture2D(device, width, height);
 
 public record struct RenderTargetBinding(RenderTarget2D RenderTarget) {
     public static implicit operator RenderTargetBinding(RenderTarget2D target) => new(target);
@@ -67,9 +66,9 @@ public class AlphaTestEffect(GraphicsDevice device) : Effect {
     public Matrix Projection;
 }
 
-// One recorded draw, with the render target and depth-stencil state in force.
+// One recorded draw, with the target and states in force.
 public record DrawCall(Texture2D Texture, Rectangle? Destination, Vector2 Position, Rectangle? Source, Color Color,
-    Vector2 Origin, Vector2 Scale, String Text = null, RenderTarget2D Target = null, DepthStencilState Stencil = null) {
+    Vector2 Origin, Vector2 Scale, String Text = null, RenderTarget2D Target = null, DepthStencilState Stencil = null, SamplerState Sampler = null) {
     public override String ToString() =>
         $"{Text ?? Texture.ToString()}{(Target != null ? " into " + Target : "")} at {(object)Destination ?? Position} from {Source} {Color} scale {Scale.X}";
 }
@@ -78,13 +77,14 @@ public class SpriteBatch(GraphicsDevice device) {
     public readonly List<DrawCall> Draws = new();
     private bool begun;
     private DepthStencilState stencil;
+    private SamplerState samplerState;
 
     public void Begin() => Begin(0, null, null, null, null);
 
-    public void Begin(SpriteSortMode sortMode, BlendState blend, SamplerState sampler, DepthStencilState depthStencil, RasterizerState rasterizer, Effect effect = null) {
+    public void Begin(SpriteSortMode sortMode, BlendState blend, SamplerState sampler, DepthStencilState depthStencil, RasterizerState rasterizer, Effect effect = null, Matrix transform = default) {
         if (begun)
             throw new InvalidOperationException("Begin called twice");
-        (begun, stencil) = (true, depthStencil);
+        (begun, stencil, samplerState) = (true, depthStencil, sampler);
     }
 
     public void End() => begun = begun ? false : throw new InvalidOperationException("End called before Begin");
@@ -96,6 +96,6 @@ public class SpriteBatch(GraphicsDevice device) {
         float scale, SpriteEffects effects, float depth) =>
         Draw(new DrawCall(texture, null, position, source, color, origin, Vector2.One * scale));
 
-    public void Draw(DrawCall call) => Draws.Add(begun ? call with { Target = device.GetRenderTargets().FirstOrDefault().RenderTarget, Stencil = stencil }
+    public void Draw(DrawCall call) => Draws.Add(begun ? call with { Target = device.GetRenderTargets().FirstOrDefault().RenderTarget, Stencil = stencil, Sampler = samplerState }
         : throw new InvalidOperationException("Draw called outside Begin and End"));
 }

@@ -18,7 +18,6 @@ namespace Celeste.Mod.Entities {
     public class CustomEntityAttribute(params String[] ids) : Attribute {
         public readonly String[] IDs = ids;
 
-        // The loader's part: makes the entity registered under the data's name.
         public static Entity Create(Assembly assembly, EntityData data, Vector2 offset, EntityID id) {
             var type = assembly.GetTypes().First(t => t.GetCustomAttribute<CustomEntityAttribute>()?.IDs.Contains(data.Name) == true);
             return (Entity)Activator.CreateInstance(type, data, offset, id);

@@ -41,7 +41,6 @@ public class Entity {
     public T SceneAs<T>() where T : Scene => Scene as T;
     public void RemoveSelf() => Scene?.Remove(this);
     public void Add(Component component) { Components.Add(component); component.Added(this); }
-    public void Remove(Component component) { Components.Remove(component); component.Removed(this); }
 
     internal void Removed(Scene scene) {
         Components.ToList().ForEach(c => c.EntityRemoved(scene));
@@ -86,6 +85,7 @@ public class Camera {
     public float Top => Position.Y;
     public float Right => Left + 320;
     public float Bottom => Top + 180;
+    public Matrix Matrix => new(System.Numerics.Matrix4x4.CreateTranslation(-Position.X, -Position.Y, 0));
 }
 
 public class VirtualTexture { public Texture2D Texture_Safe; }

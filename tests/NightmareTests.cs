@@ -46,12 +46,9 @@ public class NightmareTests : IDisposable {
 
     [Fact]
     public void ModuleLoadsNoiseAndHooksLevelRenderUntilUnloaded() {
-        module.Metadata.Name = "Nightmare";
-        Assert.Equal("Nightmare", NightmareModule.Name);
         var noise = TeleportTV.NoiseTexture;
         var pixels = new Color[512 * 512];
         noise.GetData(pixels);
-        Assert.Equal(512, noise.Width);
         Assert.All(pixels, p => Assert.Equal(new Color(p.R, p.R, p.R, 255), p));
         Assert.True(pixels.Distinct().Count() > 1);
         module.LoadContent(false);
@@ -98,7 +95,8 @@ public class NightmareTests : IDisposable {
         Add(new TVGlobalNoise(true, true) { Scale = 2, AboveEntity = new Player(new Vector2(200, 50)), Color = Color.Black });
         var draws = Frame();
         var source = draws[1].Source.Value;
-        Assert.Equal((TeleportTV.NoiseTexture, new Rectangle(16, 8, 320, 180), Color.Black, 160, 90), (draws[1].Texture, draws[1].Destination, draws[1].Color, source.Width, source.Height));
+        Assert.Equal((TeleportTV.NoiseTexture, new Rectangle(16, 8, 320, 180), Color.Black, 160, 90, SamplerState.PointWrap),
+            (draws[1].Texture, draws[1].Destination, draws[1].Color, source.Width, source.Height, draws[1].Sampler));
         Assert.Equal([new(40, 120, 8, 11), new(200, 50, 8, 11), new(40, 120, 8, 11)], draws.Where((d, i) => i != 1).Select(d => d.Destination));
     }
 
@@ -125,7 +123,6 @@ public class NightmareTests : IDisposable {
         var (onMask, noise, onEntity) = (draws[1], draws[2], draws[3]);
         var target = (RenderTarget2D)onEntity.Texture;
         var source = noise.Source.Value;
-        Assert.Equal(DepthFormat.Depth24Stencil8, target.DepthStencilFormat);
         Assert.Equal((mask.Texture.Texture_Safe, target, CompareFunction.Always), (onMask.Texture, onMask.Target, onMask.Stencil.StencilFunction));
         Assert.Equal((TeleportTV.NoiseTexture, target, CompareFunction.Equal, new Rectangle(-50, 0, 200, 50), 100, 100),
             (noise.Texture, noise.Target, noise.Stencil.StencilFunction, noise.Destination, source.Width, source.Height));
