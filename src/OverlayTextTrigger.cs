@@ -84,7 +84,7 @@ namespace Celeste.Mod.Selmelix.Nightmare
                 // and below.
                 float scale = (Thickness * 1080 - 2 * padding) / dim.Y;
                 ActiveFont.Draw(Text, new Vector2(padding, offset + 1080 * Thickness / 2),
-                    new Vector2(0, 0.5f), (Vector2.One * scale), Color.White);
+                    new Vector2(0, 0.5f), Vector2.One * scale, Color.White);
             }
 
             private System.Collections.IEnumerator TextRoutine()

@@ -166,7 +166,7 @@ namespace Celeste.Mod.Selmelix.Nightmare {
             // The target is redrawn only on a flicker tick or a squish change. Otherwise the
             // cached image is reused.
             if (isDirty || SquishRatio != curSquishRatio) {
-                isDirty              = false;
+                isDirty = false;
                 curSquishRatio = SquishRatio;
                 // The gameplay batch must be ended before switching render targets, and the
                 // previous targets and batch are restored afterwards.
